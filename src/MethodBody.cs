@@ -1,0 +1,315 @@
+using System;
+using System.Reflection;
+using System.Reflection.Emit;
+
+namespace CLIFileRW
+{
+    using BT = MappedView.MapPtr;
+
+    /// <summary>
+    /// Primitive for assembling and disassembling CIL instructions
+    /// </summary>
+    [System.Diagnostics.DebuggerDisplay("{op}")]
+    public struct ILInstruction
+    {
+        internal ILCursor cur;
+        public OpCode op;
+        public Parameter par;
+        public int[] sw;
+        /// <summary>
+        /// Returns the Normalized form of a given instruction
+        /// </summary>
+        internal static void Normalize(ref OpCode op, ref Parameter v)
+        {
+            switch ((OPCODES)((op.Value < 0 ? 0x100 + (op.Value & 0xff) : op.Value)))
+            {
+                case OPCODES.Ldc_I4_M1:
+                    v.iv = -1;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_0:
+                    v.iv = 0;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_1:
+                    v.iv = 1;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_2:
+                    v.iv = 2;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_3:
+                    v.iv = 3;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_4:
+                    v.iv = 4;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_5:
+                    v.iv = 5;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_6:
+                    v.iv = 6;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_7:
+                    v.iv = 7;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_8:
+                    v.iv = 8;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4_S:
+                    v.iv = v.sbv;
+                    op = OpCodes.Ldc_I4; break;
+                case OPCODES.Ldc_I4:
+                    break; // NOP
+
+                case OPCODES.Stloc_0:
+                    v.iv = 0;
+                    op = OpCodes.Stloc; break;
+                case OPCODES.Stloc_1:
+                    v.iv = 1;
+                    op = OpCodes.Stloc; break;
+                case OPCODES.Stloc_2:
+                    v.iv = 2;
+                    op = OpCodes.Stloc; break;
+                case OPCODES.Stloc_3:
+                    v.iv = 3;
+                    op = OpCodes.Stloc; break;
+                case OPCODES.Stloc_S:
+                    v.iv = v.sv;
+                    op = OpCodes.Stloc; break;
+                case OPCODES.Stloc:
+                    break;
+
+                case OPCODES.Ldarg_0:
+                    v.iv = 0;
+                    op = OpCodes.Ldarg; break;
+                case OPCODES.Ldarg_1:
+                    v.iv = 1;
+                    op = OpCodes.Ldarg; break;
+                case OPCODES.Ldarg_2:
+                    v.iv = 2;
+                    op = OpCodes.Ldarg; break;
+                case OPCODES.Ldarg_3:
+                    v.iv = 3;
+                    op = OpCodes.Ldarg; break;
+                case OPCODES.Ldarg_S:
+                    v.iv = v.sv;
+                    op = OpCodes.Ldarg; break;
+                case OPCODES.Ldarg:
+                    break;
+
+                case OPCODES.Ldarga_S:
+                    v.iv = v.sv;
+                    op = OpCodes.Ldarga; break;
+                case OPCODES.Ldarga:
+                    break;
+
+                case OPCODES.Ldloc_0:
+                    v.iv = 0;
+                    op = OpCodes.Ldloc; break;
+                case OPCODES.Ldloc_1:
+                    v.iv = 1;
+                    op = OpCodes.Ldloc; break;
+                case OPCODES.Ldloc_2:
+                    v.iv = 2;
+                    op = OpCodes.Ldloc; break;
+                case OPCODES.Ldloc_3:
+                    v.iv = 3;
+                    op = OpCodes.Ldloc; break;
+                case OPCODES.Ldloc_S:
+                    v.iv = v.bv;
+                    op = OpCodes.Ldloc; break;
+                case OPCODES.Ldloc:
+                    v.iv = v.sv;
+                    break;
+
+                case OPCODES.Ldloca_S:
+                    v.iv = v.bv;
+                    op = OpCodes.Ldloca; break;
+                case OPCODES.Ldloca:
+                    v.iv = v.sv;
+                    break;
+
+                case OPCODES.Bge_S:
+                case OPCODES.Bge_Un_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Bge; break;
+                case OPCODES.Bge:
+                case OPCODES.Bge_Un:
+                    op = OpCodes.Bge; break;
+                case OPCODES.Bgt_S:
+                case OPCODES.Bgt_Un_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Bgt; break;
+                case OPCODES.Bgt:
+                case OPCODES.Bgt_Un:
+                    op = OpCodes.Bgt; break;
+
+                case OPCODES.Ble_S:
+                case OPCODES.Ble_Un_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Ble; break;
+                case OPCODES.Ble:
+                case OPCODES.Ble_Un:
+                    op = OpCodes.Ble; break;
+
+                case OPCODES.Blt_S:
+                case OPCODES.Blt_Un_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Blt; break;
+                case OPCODES.Blt:
+                case OPCODES.Blt_Un:
+                    op = OpCodes.Blt; break;
+
+                case OPCODES.Bne_Un_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Bne_Un; break;
+                case OPCODES.Bne_Un:
+                    break;
+                case OPCODES.Beq_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Beq; break;
+                case OPCODES.Beq:
+                    break;
+
+                case OPCODES.Brtrue_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Brtrue; break;
+                case OPCODES.Brtrue:
+                    break;
+                case OPCODES.Brfalse_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Brfalse; break;
+                case OPCODES.Brfalse:
+                    break;
+
+                case OPCODES.Br_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Br; break;
+                case OPCODES.Br:
+                    break; // NOP
+                default:
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Returns the normalized form of the specified instruction
+        /// </summary>
+        public static ILInstruction Normalize(ILInstruction il)
+        {
+            Normalize(ref il.op, ref il.par);
+            return il;
+        }
+
+        /// <summary>
+        /// Our internal representation of IL parameters
+        /// </summary>
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit)]
+        public struct Parameter
+        {
+            [System.Runtime.InteropServices.FieldOffset(0)] public byte bv;
+            [System.Runtime.InteropServices.FieldOffset(0)] public sbyte sbv;
+            [System.Runtime.InteropServices.FieldOffset(0)] public short sv;
+            [System.Runtime.InteropServices.FieldOffset(0)] public int iv;
+            [System.Runtime.InteropServices.FieldOffset(0)] public float fv;
+            [System.Runtime.InteropServices.FieldOffset(0)] public long lv;
+            [System.Runtime.InteropServices.FieldOffset(0)] public double dv;
+
+            /// <summary>
+            /// Reads the parameter to the specified position in the given instruction cursor
+            /// </summary>
+            internal void Read(OpCode op, ILCursor.ILStoreCursor cur)
+            {
+                switch (op.OperandType)
+                {
+                    case OperandType.InlineBrTarget:
+                    case OperandType.InlineField:
+                    case OperandType.InlineI:
+                    case OperandType.InlineMethod:
+                    case OperandType.InlineSig:
+                    case OperandType.InlineString:
+                    case OperandType.InlineSwitch:
+                    case OperandType.InlineTok:
+                    case OperandType.InlineType:
+                        iv = cur.ToInt32(); cur.Advance(4);
+                        break;
+                    case OperandType.InlineI8:
+                        lv = cur.ToInt64(); cur.Advance(8); break;
+                    case OperandType.InlineR:
+                        dv = cur.ToDouble(); cur.Advance(8); break;
+                    case OperandType.InlineNone:
+                        break;
+                    case OperandType.InlinePhi:
+                        break;
+                    case OperandType.InlineVar:
+                        sv = cur.ToShort(); cur.Advance(2); break;
+                    case OperandType.ShortInlineBrTarget:
+                    case OperandType.ShortInlineI:
+                    case OperandType.ShortInlineVar:
+                        bv = cur.ToByte(); cur.Advance(1); break;
+                    case OperandType.ShortInlineR:
+                        fv = cur.ToFloat(); cur.Advance(4); break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the current CIL instruction to the specified <see cref="ILGenerator"/>.
+        /// </summary>
+        public void WriteInstruction(ILGenerator ilg)
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// Parser class for a sub-set of signatures
+    /// </summary>
+    public class SignatureUtil
+    {
+
+        /// <summary>
+        /// Reads a compressed integer
+        /// </summary>
+        internal static int ReadCompressedInt(BT p, out int sz)
+        {
+            if (p[0] == 0xff) { sz = 1; return -1; }
+            if ((p[0] & 0x80) == 0) { sz = 1; return p[0]; }
+            if ((p[0] & 0x40) == 0) { sz = 2; return ((p[0] & 0x7F) << 8) | p[1]; }
+            sz = 4; return ((p[0] & 0x3F) << 24) | ((int)p[1] << 16) | ((int)p[2] << 8) | (int)p[3];
+        }
+
+        /// <summary>
+        /// Returns the value of a compressed integer from a signature
+        /// </summary>
+        internal static int ReadCompressedInt(ref BT p)
+        {
+            int sz;
+            int r = ReadCompressedInt(p, out sz);
+            p = p + sz;
+            return r;
+        }
+
+        /// <summary>
+        /// Returns the type corresponding to a TypeDefOrRef coded encoding
+        /// </summary>
+        internal static Type FindType(int typedeforref,CLIFile f)
+        {
+            TypeDefOrRefTag t = (TypeDefOrRefTag)(typedeforref & 3);
+            int idx = typedeforref >> 2;
+            Type rv=null;
+            switch (t)
+            {
+                case TypeDefOrRefTag.TypeDef:
+                    rv = f.Assembly.ManifestModule.ResolveType(0x02000000 | idx);
+                    break;
+                case TypeDefOrRefTag.TypeRef:
+                    rv = f.Assembly.ManifestModule.ResolveType(0x01000000 | idx);
+                    break;
+                case TypeDefOrRefTag.TypeSpec:
+                    rv = f.Assembly.ManifestModule.ResolveType(0x1b000000 | idx);
+                    break;
+                default: throw new Exception("Internal error in type def or ref!");
+            }
+            return rv;
+        }
+    }
+}
