@@ -256,7 +256,69 @@ namespace CLIFileRW
         /// </summary>
         public void WriteInstruction(ILGenerator ilg)
         {
+            ilg.MarkLabel(cur.LabelAt(ilg, cur.Position));
+            long end = cur.Position + op.Size;
+            switch (op.OperandType)
+            {
+                case OperandType.InlineBrTarget:
+                    ilg.Emit(op, cur.LabelAt(ilg, end + 4 + par.iv)); break;
+                case OperandType.ShortInlineBrTarget:
+                    ilg.Emit(op, cur.LabelAt(ilg, end + 1 + par.sbv)); break;
+                case OperandType.InlineSwitch:
+                    Label[] ls = new Label[sw.Length];
+                    for (int i = 0; i < sw.Length; i++)
+                        ls[i] = cur.LabelAt(ilg, end + 4 + 4 * sw.Length + sw[i]);
+                    ilg.Emit(op, ls); break;
+                case OperandType.InlineField:
+                case OperandType.InlineTok:
+                    FieldDesc fd = Field;
+                    Emit(ilg, fd != null ? fd.GetReflectionField() : cur.File.Assembly.ManifestModule.ResolveMember(par.iv)); break;
+                case OperandType.InlineMethod:
+                case OperandType.InlineType:
+                    Emit(ilg, cur.File.Assembly.ManifestModule.ResolveMember(par.iv)); break;
+                case OperandType.InlineString:
+                    ilg.Emit(op, cur.File.UserStrings[par.iv & 0x00ffffff]); break;
+                case OperandType.InlineI:
+                case OperandType.InlineSig:
+                    ilg.Emit(op, par.iv); break;
+                case OperandType.InlineI8:
+                    ilg.Emit(op, par.lv); break;
+                case OperandType.InlineR:
+                    ilg.Emit(op, par.dv); break;
+                case OperandType.ShortInlineR:
+                    ilg.Emit(op, par.fv); break;
+                case OperandType.InlineVar:
+                    ilg.Emit(op, par.sv); break;
+                case OperandType.ShortInlineI:
+                case OperandType.ShortInlineVar:
+                    ilg.Emit(op, par.bv); break;
+                default:
+                    ilg.Emit(op); break;
+            }
+        }
 
+        /// <summary>
+        /// Emits the instruction with the reflection object that its operand names
+        /// </summary>
+        void Emit(ILGenerator ilg, MemberInfo m)
+        {
+            if (m is Type) ilg.Emit(op, (Type)m);
+            else if (m is FieldInfo) ilg.Emit(op, (FieldInfo)m);
+            else if (m is ConstructorInfo) ilg.Emit(op, (ConstructorInfo)m);
+            else ilg.Emit(op, (MethodInfo)m);
+        }
+
+        /// <summary>
+        /// The field that the operand names, or null where the operand is no field
+        /// </summary>
+        public FieldDesc Field
+        {
+            get
+            {
+                if ((op.OperandType == OperandType.InlineField || op.OperandType == OperandType.InlineTok) && FieldDesc.IsFieldFToken(cur.File, par.iv))
+                    return new FieldDesc(cur.File, par.iv);
+                return null;
+            }
         }
     }
 
