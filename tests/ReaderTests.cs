@@ -51,7 +51,8 @@ namespace CLIFileRW.Tests
                 Assert.Equal(fi.DeclaringType.IsGenericType ? null : fi.FieldType, f.Type.GetReflectionType());
             }
             Assert.Equal(new[] { TableNames.Field, TableNames.MemberRef }, fields.Select(f => f.Kind).Distinct().OrderBy(k => k));
-            Assert.Contains(typeof(string).GetField("Empty"), fields.Select(f => f.GetReflectionField()));
+            Assert.Superset(new HashSet<FieldInfo> { typeof(Samples).GetField("Count"), typeof(string).GetField("Empty") },
+                fields.Select(f => f.GetReflectionField()).ToHashSet());
             Assert.Superset(new HashSet<Type> { typeof(int[]), typeof(List<int>), typeof(int), typeof(string), typeof(Samples), typeof(Box<int>) },
                 fields.Select(f => f.Type.GetReflectionType()).ToHashSet());
             int methodToken = typeof(Samples).GetMethod("Tiny").MetadataToken;
