@@ -24,8 +24,9 @@ class Program
             MethodBody body = m.MethodBody;
             if (body == null) continue;
             Console.WriteLine("{0}: maxstack {1}, initlocals {2}", m.Name, body.MaxStack, body.InitLocals);
-            if (body.LocalsSignature != null)
-                foreach (CLIType t in body.LocalsSignature.Locals)
+            LocalsVarSig locals = body.LocalsSignature;
+            if (locals != null)
+                foreach (CLIType t in locals.Locals)
                     Console.WriteLine("  local {0}", Name(t));
             List<long> pos = new List<long>();
             List<ILInstruction> ils = new List<ILInstruction>();

@@ -42,7 +42,6 @@ namespace CLIFileRW
         }
 
         internal CLIFile File;
-        internal int MethodIndex;
         BT body;
         ILStoreCursor store;
         ILInstruction instr;
@@ -50,9 +49,9 @@ namespace CLIFileRW
         ILGenerator gen;
         Dictionary<long, Label> labels;
 
-        internal ILCursor(int methodIndex, BT b, CLIFile f)
+        internal ILCursor(BT b, CLIFile f)
         {
-            MethodIndex = methodIndex; body = b; File = f;
+            body = b; File = f;
             store = new ILStoreCursor(b);
         }
 
@@ -124,11 +123,14 @@ namespace CLIFileRW
     /// </summary>
     public class MapPtrILCursor : ILCursor
     {
-        MapPtrILCursor(int methodIndex, BT body, CLIFile file) : base(methodIndex, body, file) { }
+        MapPtrILCursor(BT body, CLIFile file) : base(body, file) { }
 
+        /// <summary>
+        /// The cursor over a method's body; the method's index is not needed to walk it
+        /// </summary>
         internal static ILCursor CreateILCursor(int methodIndex, BT body, CLIFile file)
         {
-            return new MapPtrILCursor(methodIndex, body, file);
+            return new MapPtrILCursor(body, file);
         }
     }
 

@@ -44,7 +44,8 @@ namespace CLIFileRW.Tests
         [Fact]
         public void FieldOperandsGiveTheirFieldAndType()
         {
-            List<FieldDesc> fields = Walk("Fields").Select(i => i.il.Field).Where(f => f != null).ToList();
+            List<(long pos, ILInstruction il)> code = Walk("Fields");
+            List<FieldDesc> fields = code.Select(i => i.il.Field).Where(f => f != null).ToList();
             foreach (FieldDesc f in fields)
             {
                 FieldInfo fi = f.GetReflectionField();
@@ -57,7 +58,7 @@ namespace CLIFileRW.Tests
                 fields.Select(f => f.Type.GetReflectionType()).ToHashSet());
             int methodToken = typeof(Samples).GetMethod("Tiny").MetadataToken;
             Assert.False(FieldDesc.IsFieldFToken(File, methodToken));
-            int callToken = Walk("Fields").First(i => i.il.op == OpCodes.Call).il.par.iv;
+            int callToken = code.First(i => i.il.op == OpCodes.Call).il.par.iv;
             Assert.Equal(TableNames.MemberRef, (TableNames)(callToken >> 24));
             Assert.False(FieldDesc.IsFieldFToken(File, callToken));
         }
