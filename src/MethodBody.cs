@@ -128,35 +128,43 @@ namespace CLIFileRW
                     break;
 
                 case OPCODES.Bge_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Bge; break;
                 case OPCODES.Bge_Un_S:
                     v.iv = v.sbv - 3;
-                    op = OpCodes.Bge; break;
+                    op = OpCodes.Bge_Un; break;
                 case OPCODES.Bge:
                 case OPCODES.Bge_Un:
-                    op = OpCodes.Bge; break;
+                    break;
                 case OPCODES.Bgt_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Bgt; break;
                 case OPCODES.Bgt_Un_S:
                     v.iv = v.sbv - 3;
-                    op = OpCodes.Bgt; break;
+                    op = OpCodes.Bgt_Un; break;
                 case OPCODES.Bgt:
                 case OPCODES.Bgt_Un:
-                    op = OpCodes.Bgt; break;
+                    break;
 
                 case OPCODES.Ble_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Ble; break;
                 case OPCODES.Ble_Un_S:
                     v.iv = v.sbv - 3;
-                    op = OpCodes.Ble; break;
+                    op = OpCodes.Ble_Un; break;
                 case OPCODES.Ble:
                 case OPCODES.Ble_Un:
-                    op = OpCodes.Ble; break;
+                    break;
 
                 case OPCODES.Blt_S:
-                case OPCODES.Blt_Un_S:
                     v.iv = v.sbv - 3;
                     op = OpCodes.Blt; break;
+                case OPCODES.Blt_Un_S:
+                    v.iv = v.sbv - 3;
+                    op = OpCodes.Blt_Un; break;
                 case OPCODES.Blt:
                 case OPCODES.Blt_Un:
-                    op = OpCodes.Blt; break;
+                    break;
 
                 case OPCODES.Bne_Un_S:
                     v.iv = v.sbv - 3;

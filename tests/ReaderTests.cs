@@ -112,6 +112,12 @@ namespace CLIFileRW.Tests
             il = ILInstruction.Normalize(il);
             Assert.Equal(OpCodes.Blt, il.op);
             Assert.Equal(-13, il.par.iv);
+            il = new ILInstruction { op = OpCodes.Bge_Un_S };
+            il.par.sbv = 4;
+            il = ILInstruction.Normalize(il);
+            Assert.Equal(OpCodes.Bge_Un, il.op);
+            Assert.Equal(1, il.par.iv);
+            Assert.Equal(OpCodes.Blt_Un, ILInstruction.Normalize(new ILInstruction { op = OpCodes.Blt_Un }).op);
             il = ILInstruction.Normalize(new ILInstruction { op = OpCodes.Ldarg_2 });
             Assert.Equal(OpCodes.Ldarg, il.op);
             Assert.Equal(2, il.par.iv);
