@@ -21,7 +21,7 @@ namespace CLIFileRW
         /// </summary>
         internal static void Normalize(ref OpCode op, ref Parameter v)
         {
-            switch ((OPCODES)((op.Value < 0 ? 0x100 + (op.Value & 0xff) : op.Value)))
+            switch ((OPCODES)(op.Value < 0 ? 0x100 + (op.Value & 0xff) : op.Value))
             {
                 case OPCODES.Ldc_I4_M1:
                     v.iv = -1;
@@ -344,7 +344,7 @@ namespace CLIFileRW
             if (p[0] == 0xff) { sz = 1; return -1; }
             if ((p[0] & 0x80) == 0) { sz = 1; return p[0]; }
             if ((p[0] & 0x40) == 0) { sz = 2; return ((p[0] & 0x7F) << 8) | p[1]; }
-            sz = 4; return ((p[0] & 0x3F) << 24) | ((int)p[1] << 16) | ((int)p[2] << 8) | (int)p[3];
+            sz = 4; return ((p[0] & 0x3F) << 24) | (p[1] << 16) | (p[2] << 8) | p[3];
         }
 
         /// <summary>
@@ -365,21 +365,16 @@ namespace CLIFileRW
         {
             TypeDefOrRefTag t = (TypeDefOrRefTag)(typedeforref & 3);
             int idx = typedeforref >> 2;
-            Type rv=null;
             switch (t)
             {
                 case TypeDefOrRefTag.TypeDef:
-                    rv = f.Assembly.ManifestModule.ResolveType(0x02000000 | idx);
-                    break;
+                    return f.Assembly.ManifestModule.ResolveType(0x02000000 | idx);
                 case TypeDefOrRefTag.TypeRef:
-                    rv = f.Assembly.ManifestModule.ResolveType(0x01000000 | idx);
-                    break;
+                    return f.Assembly.ManifestModule.ResolveType(0x01000000 | idx);
                 case TypeDefOrRefTag.TypeSpec:
-                    rv = f.Assembly.ManifestModule.ResolveType(0x1b000000 | idx);
-                    break;
+                    return f.Assembly.ManifestModule.ResolveType(0x1b000000 | idx);
                 default: throw new Exception("Internal error in type def or ref!");
             }
-            return rv;
         }
     }
 }

@@ -29,9 +29,9 @@ namespace CLIFileRW
             if ((p[0] & 0x80) == 0)
                 return new MappedView.MapPtr(p + 1, p[0]);
             else if ((p[0] & 0x40) == 0)
-                return new MappedView.MapPtr(p + 2, ((p[0] & 0x7F) << 8) | ((int)p[1] & 0xFF));
+                return new MappedView.MapPtr(p + 2, ((p[0] & 0x7F) << 8) | (p[1] & 0xFF));
             else
-                return new MappedView.MapPtr(p + 4, ((p[0] & 0x3F) << 24) | ((int)p[1] << 16) | ((int)p[2] << 8) | ((int)p[3] & 0xFF));
+                return new MappedView.MapPtr(p + 4, ((p[0] & 0x3F) << 24) | (p[1] << 16) | (p[2] << 8) | (p[3] & 0xFF));
         }
 
         MappedView.MapPtr At(int i)
@@ -111,9 +111,9 @@ namespace CLIFileRW
             if ((p[0] & 0x80) == 0)
                 return new MappedView.MapPtr(p + 1, p[0]);
             if ((p[0] & 0x40) == 0)
-                return new MappedView.MapPtr(p + 2, ((p[0] & 0x7F) << 8) | ((int)p[1] & 0xFF));
+                return new MappedView.MapPtr(p + 2, ((p[0] & 0x7F) << 8) | (p[1] & 0xFF));
             else
-                return new MappedView.MapPtr(p + 4, ((p[0] & 0x3F) << 24) | ((int)p[1] << 16) | ((int)p[2] << 8) | ((int)p[3] & 0xFF));
+                return new MappedView.MapPtr(p + 4, ((p[0] & 0x3F) << 24) | (p[1] << 16) | (p[2] << 8) | (p[3] & 0xFF));
         }
 
         MappedView.MapPtr At(int i)
@@ -194,12 +194,10 @@ namespace CLIFileRW
             }
             if ((Base[0] & 1) != 0 && (Base[0] & 8) != 0)
             {
-                MappedView.MapPtr s = b;
                 long l = Base.Length + Body.Length;
                 int p = 0;
                 if ((l % 4) != 0) p = 4 - (int)(l % 4);
-                s += p + (int)Body.Length + (int)Base.Length;
-                SEHSection = s;
+                SEHSection = b + (p + (int)Body.Length + (int)Base.Length);
             }
         }
     }
@@ -212,7 +210,7 @@ namespace CLIFileRW
     {
         public long Position;
         /// <summary>
-        /// Creates a Target, positioned at the speicified Location
+        /// Creates a Target, positioned at the specified Location
         /// </summary>
         public Target(long p) { Position = p; }
         /// <summary>
